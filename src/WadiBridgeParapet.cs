@@ -31,8 +31,7 @@ namespace Subassembly
             string proxyDllTemplatePath = Path.Combine(applicationDirectoryPath, "ProxyDllTemplate.tpl");
             bool bUpdateProxyDll = false;
             // The helper is rebuilt only when it is missing or older than the template. If it
-            // exists but the template is gone, the constructor returns before loading anything, so
-            // every method field stays null.
+            // exists but the template is gone, the existing helper is loaded as it is.
             if (! System.IO.File.Exists(proxyDllPath))
                 bUpdateProxyDll = true;
             else if (System.IO.File.Exists(proxyDllTemplatePath))
@@ -42,8 +41,6 @@ namespace Subassembly
                 if (proxyDllModifiedTimeUTC < proxyDllTemplateModifiedTimeUTC)
                     bUpdateProxyDll = true;
             }
-            else
-                return;
            
             // The three placeholders are filled with this class name, the id used in the helper's
             // file name, and a version string. Any other placeholder in the template passes
@@ -68,14 +65,14 @@ namespace Subassembly
                 CompileCodes(proxyDllContent, assemblyReferences, proxyDllPath);
             }
 
-            // Loading runs both after a rebuild and when the existing helper is still newer than
-            // the template.
+            // Loading runs after a rebuild, when the existing helper is still newer than the
+            // template, and when the template is gone.
             InitializeMethods(proxyDllPath);
         }
 
         /// <summary>
-        /// Loads the helper and binds the four methods by name. Any failure is swallowed, which
-        /// leaves the fields null or only partly set.
+        /// Loads the helper and binds the four methods by name. A failure throws out of the static
+        /// constructor with the real cause as its inner exception.
         /// </summary>
         private static void InitializeMethods(string dllFile)
         {
@@ -83,7 +80,7 @@ namespace Subassembly
             {
                 Assembly _assembly = System.Reflection.Assembly.LoadFrom(dllFile);
                 // The true argument makes a missing type throw, so that case also ends in the
-                // empty catch.
+                // catch.
                 Type _subassemblyProxyType = _assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.WadiBridgeParapet", true);
             
                 _DrawMethod = _subassemblyProxyType.GetMethod("Draw");
@@ -94,8 +91,9 @@ namespace Subassembly
                 // The instance is created last, so it is set only if every earlier step succeeded.
                 _subassemblyProxy = Activator.CreateInstance(_subassemblyProxyType);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                throw new System.ApplicationException("Failed to load assembly " + dllFile + "!", ex);
             }
         }
 
@@ -109,7 +107,7 @@ namespace Subassembly
                 System.CodeDom.Compiler.CompilerResults oResults = codeProvider.CompileAssemblyFromSource(oCompilerParameter, sourceCodes);
                 if (oResults.Errors.HasErrors)
                 {
-                    throw new System.ApplicationException("Failed to compile assembly from source!" + oResults.Errors);
+                    throw new System.ApplicationException("Failed to compile assembly from source!" + Environment.NewLine + string.Join(Environment.NewLine, oResults.Errors.Cast<CompilerError>()));
                 }
             }
         }

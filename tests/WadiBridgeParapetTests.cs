@@ -84,15 +84,15 @@ namespace Subassembly.Tests
         }
 
         [Fact]
-        public void TemplateGoneWhileTheHelperStaysAnswersNoCall()
+        public void TemplateGoneWhileTheHelperStaysStillForwardsTheFourCalls()
         {
-            RunHost();
+            string firstOutput = RunHost().Output;
             File.Delete(TemplatePath);
 
             var run = RunHost();
 
-            Assert.NotEqual(0, run.ExitCode);
-            Assert.Equal("", run.Output);
+            Assert.Equal(0, run.ExitCode);
+            Assert.Equal(firstOutput, run.Output);
         }
 
         [Fact]
@@ -106,6 +106,19 @@ namespace Subassembly.Tests
             Assert.NotEqual(0, run.ExitCode);
             Assert.Contains("Failed to compile assembly from source!", run.Error);
             Assert.False(File.Exists(HelperPath));
+        }
+
+        [Fact]
+        public void HelperWithoutTheProxyClassFailsWithTheRealCause()
+        {
+            RunHost();
+            WriteTemplate(File.ReadAllText(TemplatePath).Replace("namespace Autodesk.", "namespace Other."), TimeSpan.FromMinutes(1));
+
+            var run = RunHost();
+
+            Assert.NotEqual(0, run.ExitCode);
+            Assert.Contains("Failed to load assembly", run.Error);
+            Assert.Contains("TypeLoadException", run.Error);
         }
     }
 }
