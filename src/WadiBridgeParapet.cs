@@ -65,8 +65,9 @@ namespace Subassembly
                 CompileCodes(proxyDllContent, assemblyReferences, proxyDllPath);
             }
 
-            // Loading runs after a rebuild, when the existing helper is still newer than the
-            // template, and when the template is gone.
+            // Loading runs both after a rebuild and when the existing helper is still newer than
+            // the template.
+            // It also runs when the template is gone.
             InitializeMethods(proxyDllPath);
         }
 
