@@ -36,9 +36,9 @@ namespace Subassembly
                 bUpdateProxyDll = true;
             else if (System.IO.File.Exists(proxyDllTemplatePath))
             {
-                DateTime proxyDllModifiedTimeUTC = System.IO.File.GetLastWriteTime(proxyDllPath);
-                DateTime proxyDllTemplateModifiedTimeUTC = System.IO.File.GetLastWriteTime(proxyDllTemplatePath);
-                if (proxyDllModifiedTimeUTC < proxyDllTemplateModifiedTimeUTC)
+                DateTime proxyDllModifiedTime = System.IO.File.GetLastWriteTime(proxyDllPath);
+                DateTime proxyDllTemplateModifiedTime = System.IO.File.GetLastWriteTime(proxyDllTemplatePath);
+                if (proxyDllModifiedTime < proxyDllTemplateModifiedTime)
                     bUpdateProxyDll = true;
             }
            
